@@ -58,7 +58,7 @@ public sealed class AppState
     {
         lock (_lock)
         {
-            var audio = _rows.Where(r => r.Parsed.Kind == FileKind.Audio).ToList();
+            var audio = _rows.Where(r => r.Parsed.Kind == FileKind.Song).ToList();
             var byCat = _rows.GroupBy(r => r.Action.ToString()).ToDictionary(g => g.Key, g => g.Count());
             // With no plan yet, _po is null and the layout lookups below would fail, so brands
             // stays empty.
@@ -118,7 +118,7 @@ public sealed class AppState
                 NumberUnnumbered = r.NumberUnnumbered,
                 MinConfidence = r.MinConfidence,
                 Naming = new NamingOptions { TitleFirst = r.TitleFirst, AddMissingTrack = r.AddMissingTrack,
-                    ArtistStyle = r.ArtistFirstLast ? ArtistStyle.FirstLast : ArtistStyle.LastFirst },
+                    ArtistStyle = r.ArtistFirstLast ? ArtistStyle.FirstLast : ArtistStyle.KeepAsFound },
                 Layout = new LayoutOptions { Mode = Enum.TryParse<LayoutMode>(r.Mode, out var lm) ? lm : LayoutMode.Auto,
                     RangeSize = r.RangeSize, Overrides = overrides },
                 HashCache = _hashCache,
@@ -199,9 +199,9 @@ public sealed class AppState
 
             Func<PlanRow, bool> want = r => r.Action switch
             {
-                PlanAction.DuplicateReview => a.IncludeDuplicates,
-                PlanAction.ParserLow => a.IncludeReview,
-                PlanAction.NonAudio => a.IncludeOther,
+                PlanAction.Duplicate => a.IncludeDuplicates,
+                PlanAction.NeedsReview => a.IncludeReview,
+                PlanAction.Other => a.IncludeOther,
                 _ => true,
             };
             // Null means licensed, and the include filter then falls back to the user's category
@@ -217,7 +217,7 @@ public sealed class AppState
                 trialAllow = new HashSet<PlanRow>(LicenseState.TrialSample(eligible, 1000));
             }
             var result = Executor.Apply(_source, a.Dest, _rows, a.Mode,
-                scrub: true, journal: _journal, prog: Prog, include: r => trialAllow == null ? want(r) : trialAllow.Contains(r));
+                verifyHash: true, journalPath: _journal, prog: Prog, include: r => trialAllow == null ? want(r) : trialAllow.Contains(r));
             _lastResult = $"Finished ({a.Mode}): {result.Done} files done, {result.Skipped} skipped, {result.Failed} failed." +
                           (result.Errors.Count > 0 ? " First problem: " + result.Errors[0] : "") +
                           (trialAllow != null && trialCandidates > trialAllow.Count
@@ -294,7 +294,7 @@ public sealed class AppState
         lock (_lock) snap = _rows;
         // Same recording title put under extra (alt N) names. Strip that suffix to group them.
         var altRx = new Regex(@" \(alt \d+\)(?=\.[^./]*$|$)");
-        var videos = snap.Where(r => r.Action is PlanAction.Move or PlanAction.AlreadyOk)
+        var videos = snap.Where(r => r.Action is PlanAction.Move or PlanAction.Variant)
             .GroupBy(r => altRx.Replace(r.DestRel, "").ToLowerInvariant())
             .Where(g => g.Count() > 1)
             .Select(g => new
@@ -305,7 +305,7 @@ public sealed class AppState
             })
             .OrderBy(g => g.brand).ThenBy(g => g.name, StringComparer.OrdinalIgnoreCase)
             .ToList();
-        var dupes = snap.Where(r => r.Action == PlanAction.DuplicateReview && r.KeeperRel != null)
+        var dupes = snap.Where(r => r.Action == PlanAction.Duplicate && r.KeeperRel != null)
             .GroupBy(r => r.KeeperRel)
             .Select(g => new
             {

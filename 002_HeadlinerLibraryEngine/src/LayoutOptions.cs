@@ -25,8 +25,8 @@ public sealed class LayoutOptions
             // Auto: a brand named in KeepByDefault keeps its folders; every other brand is ranged.
             if (mode == LayoutMode.Auto)
                 mode = KeepByDefault.Contains(brand.Key) ? LayoutMode.KeepFolders : LayoutMode.Range;
-            bool fp = mode is LayoutMode.Fingerprint or LayoutMode.FingerprintReview;
-            bool wantBuckets = mode == LayoutMode.Range || mode is LayoutMode.FingerprintReview or LayoutMode.KeepFolders;
+            bool fp = mode is LayoutMode.Disc or LayoutMode.RangeDisc;
+            bool wantBuckets = mode == LayoutMode.Range || mode is LayoutMode.RangeDisc or LayoutMode.KeepFolders;
             Dictionary<string, string>? buckets = null;
             // Buckets are only built when the brand has more songs than one range holds; otherwise
             // null means no ranging.

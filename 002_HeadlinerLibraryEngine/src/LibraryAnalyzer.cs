@@ -405,7 +405,7 @@ public sealed class LibraryAnalyzer
         else
             file = brand;
 
-        var artistCredit = o.ArtistStyle == ArtistStyle.Uninverted ? f.Artist : f.ArtistRaw;
+        var artistCredit = o.ArtistStyle == ArtistStyle.FirstLast ? f.Artist : f.ArtistRaw;
         var titleCredit = f.Title
             + (f.Markers.Count > 0 ? " " + string.Join(" ", f.Markers) : "");
 

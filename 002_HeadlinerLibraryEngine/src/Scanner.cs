@@ -18,9 +18,9 @@ public static class Scanner
             // Separators are normalised to '/' so the folder filters below and path keys match on
             // every platform.
             var rel = Path.GetRelativePath(full, fi.FullName).Replace('\\', '/');
-            // Skips NAS thumbnail folders (@eaDir) anywhere in the tree and recycle-bin folders
-            // that sit below the top level.
-            if (rel.Contains("/@eaDir/") || rel.StartsWith("@eaDir/") || rel.Contains("/#recycle/")) continue;
+            // Skips NAS thumbnail folders (@eaDir) and recycle-bin folders (#recycle) anywhere in
+            // the tree, the top level included.
+            if (rel.Contains("/@eaDir/") || rel.StartsWith("@eaDir/") || rel.Contains("/#recycle/") || rel.StartsWith("#recycle/")) continue;
             list.Add(new FileEntry(rel, fi.Length, new DateTimeOffset(fi.LastWriteTimeUtc).ToUnixTimeSeconds()));
             if (p != null) { p.Done = list.Count; p.Message = rel; }
         }
