@@ -21,7 +21,7 @@ public sealed class FileNameParser
     private static readonly Regex DiscToken = new(@"^(?=.*\d)[A-Za-z0-9]{2,20}$", RegexOptions.Compiled);
     private static readonly Regex TightHyphen = new(@"^(?<disc>[A-Za-z0-9]*[A-Za-z][A-Za-z0-9]*\d[A-Za-z0-9]*)-(?<trk>\d{1,3}[A-Za-z]?)-(?<rest>.+)$", RegexOptions.Compiled);
     // disc-track glued to its own hyphen: "AL13-06- The Tonics - ..."
-    private static readonly Regex GluedHead = new(@"^([A-Za-z]+[A-Za-z0-9]*\d[A-Za-z0-9]*(?:-\d+)*)-(\d{1,3}[A-Za-z]?)\s+(\S.*)$", RegexOptions.Compiled);
+    private static readonly Regex GluedHead = new(@"^([A-Za-z]+[A-Za-z0-9]*\d[A-Za-z0-9]*(?:-\d+)*)-(\d{1,3}[A-Za-z]?)-?\s+(\S.*)$", RegexOptions.Compiled);
     // brand code appended at the end: "Raw City - Gonna Be Mine RW"
     private static readonly Regex TrailingBrandCode = new(@"\s+([A-Z]{2,4})$", RegexOptions.Compiled);
     private static readonly Regex TrackToken = new(@"^(\d{1,3}[A-Za-z]?|[A-Za-z])$", RegexOptions.Compiled);
