@@ -13,12 +13,25 @@ public sealed class Harness : IDisposable
     public readonly string Root = Directory.CreateTempSubdirectory("hlm-").FullName;
     public string Library => Path.Combine(Root, "library");
     public string DataDir => Path.Combine(Root, "data", "Headliner Library Manager");
-    public readonly LocalServer Server;
-    public readonly HttpClient Http;
+    public LocalServer Server = null!;
+    public HttpClient Http = null!;
 
     public Harness()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(Root, "data")).FullName);
+        Start();
+    }
+
+    /// <summary>Stops the server and starts a new one on the same data folder, as a new app start would.</summary>
+    public void Restart()
+    {
+        Http.Dispose();
+        Server.Dispose();
+        Start();
+    }
+
+    private void Start()
+    {
         Server = new LocalServer(0, LocalServer.EnsureRegistry());
         Server.Start();
         Http = new HttpClient { BaseAddress = new Uri(Server.Url) };
@@ -42,16 +55,23 @@ public sealed class Harness : IDisposable
     {
         var answer = Post(url, body);
         if (answer.TryGetProperty("error", out var e)) throw new InvalidOperationException(e.GetString());
+        return Idle();
+    }
+
+    public JsonElement Idle()
+    {
         for (var i = 0; i < 600; i++)
         {
             var s = Get("api/state");
             if (!s.GetProperty("busy").GetBoolean()) return s;
             Thread.Sleep(50);
         }
-        throw new TimeoutException(url);
+        throw new TimeoutException("still busy");
     }
 
     public JsonElement Plan() => Run("api/plan", new { source = Library });
+
+    public string Error(string url, object body) => Post(url, body).GetProperty("error").GetString()!;
 
     public JsonElement[] Rows(string query = "") =>
         Get("api/rows?size=1000" + query).GetProperty("rows").EnumerateArray().ToArray();
