@@ -4,12 +4,12 @@ namespace HeadlinerLibrary.Tests;
 public class ApiTests
 {
     [Fact]
-    public void Root_serves_the_page_as_html()
+    public async Task Root_serves_the_page_as_html()
     {
         using var h = new Harness();
-        var answer = h.Http.GetAsync("/").Result;
+        var answer = await h.Http.GetAsync("/");
         Assert.Equal("text/html", answer.Content.Headers.ContentType!.MediaType);
-        Assert.Contains("/api/plan", answer.Content.ReadAsStringAsync().Result);
+        Assert.Contains("/api/plan", await answer.Content.ReadAsStringAsync());
     }
 
     [Fact]
@@ -90,12 +90,12 @@ public class ApiTests
     }
 
     [Fact]
-    public void Export_quotes_every_text_field()
+    public async Task Export_quotes_every_text_field()
     {
         using var h = new Harness();
         h.File("SC8123-01 - Adele - Say \"Hi\".mp3");
         h.Plan();
-        var csv = h.Http.GetStringAsync("api/export").Result.Split('\n');
+        var csv = (await h.Http.GetStringAsync("api/export")).Split('\n');
         Assert.Equal("action,confidence,brand,source,destination,note", csv[0]);
         Assert.Equal("Move,95,\"Sound Choice\",\"SC8123-01 - Adele - Say \"\"Hi\"\".mp3\",\"Sound Choice/SC8123-01 - Adele - Say 'Hi'.mp3\","
             + "\"no order evidence nearby, assumed Artist - Title\"", csv[1].TrimEnd('\r'));
