@@ -102,7 +102,6 @@ public sealed class AppState
         {
             if (!Directory.Exists(r.Source))
                 throw new DirectoryNotFoundException(r.Source);
-            _source = r.Source;
             Prog.Phase = "Scanning folders"; Prog.Done = 0; Prog.Total = 0;
             var entries = Scanner.Scan(r.Source, Prog);
 
@@ -128,9 +127,10 @@ public sealed class AppState
 
             lock (_lock)
             {
-                // The rows, options and version are swapped together so Snapshot never pairs new
-                // rows with old options. The version bump lets the page see that the plan changed.
-                _rows = built; _po = po; _version++;
+                // The rows, options, source and version are swapped together so Snapshot never pairs
+                // new rows with old options, and a plan that fails leaves its rows with their own
+                // source. The version bump lets the page see that the plan changed.
+                _rows = built; _po = po; _source = r.Source; _version++;
             }
             _lastResult = "Plan ready. Nothing has been changed on disk.";
         });
@@ -229,10 +229,13 @@ public sealed class AppState
     {
         Begin(() =>
         {
-            var result = Executor.Undo(_source, _dest, _journal, Prog);
-            // Removing the run file after undo keeps the constructor from offering the same undo
-            // on the next start.
-            try { File.Delete(_runInfo); } catch { /* ignore */ }
+            // The run file holds the folders of the journaled run; a later plan may have changed
+            // _source since.
+            var run = File.Exists(_runInfo) ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(_runInfo)) : null;
+            var result = Executor.Undo(run?["source"] ?? _source, run?["dest"] ?? _dest, _journal, Prog);
+            // Removing the run file once the journal is consumed keeps the constructor from
+            // offering the same undo on the next start; while the journal stays, so does the run.
+            if (!File.Exists(_journal)) try { File.Delete(_runInfo); } catch { /* ignore */ }
             _lastResult = $"Undone: {result.Done} files restored/removed, {result.Skipped} skipped, {result.Failed} failed.";
         });
     }

@@ -73,6 +73,14 @@ public sealed class LocalServer : IDisposable
         var q = ctx.Request.QueryString;
         try
         {
+            // A browser names the page that sent a request in Origin, so a page from another site
+            // is refused. Commands change files or state and take POST only, so a link or an image
+            // elsewhere can't start one.
+            var origin = ctx.Request.Headers["Origin"];
+            if (origin != null && !string.Equals(origin, Url.TrimEnd('/'), StringComparison.OrdinalIgnoreCase))
+            { ctx.Response.StatusCode = 403; ctx.Response.Close(); return; }
+            if (ctx.Request.HttpMethod != "POST" && path is "/api/plan" or "/api/apply" or "/api/undo" or "/api/license/release" or "/api/buy")
+            { ctx.Response.StatusCode = 405; ctx.Response.Close(); return; }
             string body = "";
             if (ctx.Request.HasEntityBody)
                 body = await new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEndAsync();

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Http.Json;
+
 namespace HeadlinerLibrary.Tests;
 
 public class ApplyTests
@@ -38,20 +41,28 @@ public class ApplyTests
     }
 
     [Fact]
-    public void Move_then_undo_from_a_new_start_puts_every_file_back()
+    public async Task Move_then_undo_from_a_new_start_puts_every_file_back()
     {
         using var h = new Harness();
         var dest = Path.Combine(h.Root, "out");
+        var other = Directory.CreateDirectory(Path.Combine(h.Root, "other")).FullName;
         var song = Path.Combine(h.Library, "Pop", "SC8123-01 - Adele - Hello.mp3");
         h.File("Pop/SC8123-01 - Adele - Hello.mp3");
         h.File("readme.txt");
         h.Plan();
+        // A plan of another folder that fails leaves the last plan with its own source.
+        Assert.NotEqual("", h.Run("api/plan", new { source = other, overrides = (object?)null }).GetProperty("error").GetString());
         h.Run("api/apply", new { dest, mode = "move" });
         Assert.False(File.Exists(song));
         Assert.True(File.Exists(Path.Combine(dest, "Sound Choice", "SC8123-01 - Adele - Hello.mp3")));
 
         h.Restart(); // run.json and the journal are still on record
         Assert.True(h.Get("api/state").GetProperty("canUndo").GetBoolean());
+        h.Run("api/plan", new { source = other }); // undo still goes by the run's own folders
+        Assert.Equal(HttpStatusCode.MethodNotAllowed, (await h.Http.GetAsync("api/undo")).StatusCode);
+        var fromAnotherSite = new HttpRequestMessage(HttpMethod.Post, "api/undo") { Content = JsonContent.Create(new { }) };
+        fromAnotherSite.Headers.Add("Origin", "http://example.com");
+        Assert.Equal(HttpStatusCode.Forbidden, (await h.Http.SendAsync(fromAnotherSite)).StatusCode);
         var state = h.Run("api/undo", new { });
         Assert.Equal("", state.GetProperty("error").GetString());
         Assert.True(File.Exists(song));
