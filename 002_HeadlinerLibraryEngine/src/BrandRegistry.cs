@@ -23,14 +23,15 @@ public sealed class BrandRegistry
 
     /// <summary>
     /// Copies each collection with a case-insensitive comparer, so folder, prefix and container
-    /// lookups ignore case whatever comparer the deserialized data used.
+    /// lookups ignore case whatever comparer the deserialized data used; of two keys that differ
+    /// only in case, the first is kept.
     /// </summary>
     public BrandRegistry(BrandRegistryData d)
     {
         _d = d;
         _containers = new HashSet<string>(d.ContainerFolders, StringComparer.OrdinalIgnoreCase);
-        _folders = new Dictionary<string, string>(d.FolderAliases, StringComparer.OrdinalIgnoreCase);
-        _prefixes = new Dictionary<string, string>(d.PrefixBrands, StringComparer.OrdinalIgnoreCase);
+        _folders = new Dictionary<string, string>(d.FolderAliases.DistinctBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase);
+        _prefixes = new Dictionary<string, string>(d.PrefixBrands.DistinctBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase);
     }
 
     public static BrandRegistry Load(string path)
@@ -69,7 +70,7 @@ public sealed class BrandRegistry
     {
         // Starts from the bundled prefix map, not the overlaid one, so repeated With calls never
         // stack on each other.
-        var merged = new Dictionary<string, string>(_d.PrefixBrands, StringComparer.OrdinalIgnoreCase);
+        var merged = new Dictionary<string, string>(_d.PrefixBrands.DistinctBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase);
         foreach (var kv in prefixNames)
         {
             // Blank learned names are skipped so they cannot erase a bundled name.

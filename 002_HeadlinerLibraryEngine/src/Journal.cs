@@ -104,21 +104,29 @@ public static class Executor
             finally { if (prog != null) prog.Done++; }
         }
 
-        // Folders left empty by the undo are removed, deepest first.
-        PruneEmpty(destRoot);
-        // Keep a copy of the journal rather than deleting it, just in case.
-        File.Move(journalPath, journalPath + ".undone-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
+        // Folders left empty by the undo are removed, deepest first; only those the run's files
+        // went into, so empty folders that were there before the run stay.
+        PruneEmpty(destRoot, entries.Select(e => Path.Combine(destRoot, e.Dest.Replace('/', Path.DirectorySeparatorChar))));
+        // Keep a copy of the journal rather than deleting it, just in case. After a failure it
+        // stays in place, so Undo can be tried again for the entries that failed.
+        if (result.Failed == 0)
+            File.Move(journalPath, journalPath + ".undone-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"));
         return result;
     }
 
-    private static void PruneEmpty(string root)
+    private static void PruneEmpty(string root, IEnumerable<string> files)
     {
         if (!Directory.Exists(root)) return;
+        // The folders of the given files and their parents, up to but not including the root.
+        var top = Path.TrimEndingDirectorySeparator(root).Length;
+        var dirs = new HashSet<string>();
+        foreach (var f in files)
+            for (var d = Path.GetDirectoryName(f); d != null && d.Length > top && dirs.Add(d); d = Path.GetDirectoryName(d)) { }
         // Longer paths are handled first so a child folder is deleted before its parent is checked
         // for emptiness.
-        foreach (var d in Directory.GetDirectories(root, "*", SearchOption.AllDirectories).OrderByDescending(x => x.Length))
+        foreach (var d in dirs.OrderByDescending(x => x.Length))
         {
-            if (!Directory.EnumerateFileSystemEntries(d).Any())
+            if (Directory.Exists(d) && !Directory.EnumerateFileSystemEntries(d).Any())
             {
                 try { Directory.Delete(d); } catch { /* keep folders we can't remove */ }
             }

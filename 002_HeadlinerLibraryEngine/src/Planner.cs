@@ -94,7 +94,8 @@ public static class Planner
             }
         }
 
-        // Verdicts.
+        // Verdicts. A move or review row keeps an earlier note (invented disc id, unreadable file)
+        // ahead of its parse reasons.
         foreach (var r in rows)
         {
             var p = r.Parsed;
@@ -118,13 +119,13 @@ public static class Planner
             {
                 r.Action = PlanAction.NeedsReview;
                 r.DestRel = "_Needs Review/" + r.SourceRel;
-                r.Note = string.Join("; ", p.Reasons);
+                r.Note = string.Join("; ", p.Reasons.Prepend(r.Note).Where(n => n != ""));
             }
             else
             {
                 r.Action = PlanAction.Move;
                 r.DestRel = proposed;
-                r.Note = string.Join("; ", p.Reasons);
+                r.Note = string.Join("; ", p.Reasons.Prepend(r.Note).Where(n => n != ""));
             }
         }
 
