@@ -39,8 +39,9 @@ public partial class MainWindow : Window {
     // Keyboard fullscreen: F11 / Alt+Enter toggle; Esc leaves fullscreen back to
     // a normal window. Uses a MAXIMIZED window rather than a borderless one.
     private void Window_KeyDown(object sender, KeyEventArgs e) {
-        // Modifiers is tested as a mask, so Alt with other modifiers still toggles.
-        if (e.Key == Key.F11 || (e.Key == Key.Enter && (Keyboard.Modifiers & ModifierKeys.Alt) != 0)) {
+        // Modifiers is tested as a mask, so Alt with other modifiers still toggles. With Alt held
+        // WPF reports Enter as Key.System and names it in SystemKey.
+        if (e.Key == Key.F11 || (e.Key == Key.System && e.SystemKey == Key.Enter && (Keyboard.Modifiers & ModifierKeys.Alt) != 0)) {
             WindowState = WindowState == WindowState.Maximized
                 ? WindowState.Normal
                 : WindowState.Maximized;
