@@ -70,7 +70,7 @@ public sealed class BrandRegistry
     {
         // Starts from the bundled prefix map, not the overlaid one, so repeated With calls never
         // stack on each other.
-        var merged = new Dictionary<string, string>(_d.PrefixBrands.DistinctBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase), StringComparer.OrdinalIgnoreCase);
+        var merged = new Dictionary<string, string>(_prefixes, StringComparer.OrdinalIgnoreCase);
         foreach (var kv in prefixNames)
         {
             // Blank learned names are skipped so they cannot erase a bundled name.
