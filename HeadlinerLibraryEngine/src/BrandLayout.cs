@@ -15,14 +15,14 @@ public sealed record BrandLayout(bool DiscFolders, int RangeSize,
     /// </summary>
     public string Describe() =>
         KeepFolders                      ? "Keeps your own folders"
-        : Buckets is null                ? Describe2()
+        : Buckets is null                ? DescribeWithoutBuckets()
         : DiscFolders                    ? $"Brand \\ {Buckets.Values.Distinct().Count()} groups \\ disc"
         : $"Brand \\ {Buckets.Values.Distinct().Count()} groups of about {Target:N0} songs";
 
     /// <summary>
     /// With no buckets the label is built from whether number ranges and disc folders are on.
     /// </summary>
-    private string Describe2() => (RangeSize > 0, DiscFolders) switch
+    private string DescribeWithoutBuckets() => (RangeSize > 0, DiscFolders) switch
     {
         (false, false) => "Brand only",
         (true, false)  => $"Brand \\ number range ({RangeSize})",

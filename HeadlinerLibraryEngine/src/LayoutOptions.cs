@@ -25,14 +25,14 @@ public sealed class LayoutOptions
             // Auto: a brand named in KeepByDefault keeps its folders; every other brand is ranged.
             if (mode == LayoutMode.Auto)
                 mode = KeepByDefault.Contains(brand.Key) ? LayoutMode.KeepFolders : LayoutMode.Range;
-            bool fp = mode is LayoutMode.Disc or LayoutMode.RangeDisc;
-            bool wantBuckets = mode == LayoutMode.Range || mode is LayoutMode.RangeDisc or LayoutMode.KeepFolders;
+            bool discFolders = mode is LayoutMode.Disc or LayoutMode.RangeDisc;
+            bool wantBuckets = mode is LayoutMode.Range or LayoutMode.RangeDisc or LayoutMode.KeepFolders;
             Dictionary<string, string>? buckets = null;
             // Buckets are only built when the brand has more songs than one range holds; otherwise
             // null means no ranging.
             if (wantBuckets && all.Count > rangeSize)
                 buckets = BuildBuckets(withDisc, rangeSize);
-            result[brand.Key] = new BrandLayout(fp, 0, buckets, rangeSize, mode == LayoutMode.KeepFolders);
+            result[brand.Key] = new BrandLayout(discFolders, 0, buckets, rangeSize, mode == LayoutMode.KeepFolders);
         }
         return result;
     }
@@ -41,7 +41,7 @@ public sealed class LayoutOptions
     public static Dictionary<string, string> BuildBuckets(List<ParsedFile> withDisc, int target)
     {
         Regex rx = new(@"^([A-Za-z]*)[^0-9]*(\d+)");
-        var nums = withDisc.GroupBy((ParsedFile f) => f.DiscId.ToUpperInvariant())
+        var nums = withDisc.GroupBy(f => f.DiscId.ToUpperInvariant())
             .Select(g => { var m = rx.Match(g.Key); return (Disc: g.Key, Count: g.Count(), Ok: m.Success, Pre: m.Success ? m.Groups[1].Value.ToUpperInvariant() : "", NumS: m.Success ? m.Groups[2].Value : "", Num: m.Success && long.TryParse(m.Groups[2].Value, out var n) ? n : 0L); })
             .Where(x => x.Ok).OrderBy(x => x.Pre, StringComparer.Ordinal).ThenBy(x => x.Num).ThenBy(x => x.Disc, StringComparer.Ordinal).ToList();
         // Null here, not an empty map, signals that no disc id had digits to range on.
