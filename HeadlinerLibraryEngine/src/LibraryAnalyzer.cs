@@ -36,17 +36,16 @@ public sealed class LibraryAnalyzer
 
         // How often each raw field appears as one of the first two fields of a song.
         var count = new Dictionary<string, int>();
-        void Bump(string hk)
+        void Bump(string field)
         {
-            var key = Text.Key(hk);
+            var key = Text.Key(field);
             if (key.Length == 0) return;
             count[key] = count.GetValueOrDefault(key) + 1;
         }
         foreach (var f in songs)
-            foreach (var hk in f.RawFields.Take(2))
-                Bump(hk);
+            foreach (var field in f.RawFields.Take(2))
+                Bump(field);
 
-        // ---------------------------------------------------------------- 1
         // Role vote per file: the field that appears more often elsewhere is
         // taken as the artist. A positive vote means artist first, a negative
         // one title first.
@@ -85,7 +84,6 @@ public sealed class LibraryAnalyzer
             roleVote[f] = v;
         }
 
-        // ---------------------------------------------------------------- 2
         // Tally the votes per disc group and per brand-code prefix.
         var groupRole = new Dictionary<string, (int A, int B)>();
         var prefixRole = new Dictionary<string, (int A, int B)>();
@@ -124,7 +122,6 @@ public sealed class LibraryAnalyzer
         foreach (var (gk, g) in groupDecision)
             if (g.TitleFirst) st.GroupsDecidedTitleFirst++; else st.GroupsDecidedArtistFirst++;
 
-        // ---------------------------------------------------------------- 2b
         // Brand-code level, across disc groups.
         var prefixDecision = new Dictionary<string, bool>();
         foreach (var (pk, (a, b)) in prefixRole)
@@ -138,11 +135,10 @@ public sealed class LibraryAnalyzer
             if (share <= 0.2)       prefixDecision[pk] = false;
         }
 
-        // ---------------------------------------------------------------- 3
         // On decisively ordered discs, count how often each name is the artist
         // and how often the title.
-        var splitNames = new Dictionary<string, int>();
-        var soloNames = new Dictionary<string, int>();
+        var asArtist = new Dictionary<string, int>();
+        var asTitle = new Dictionary<string, int>();
         foreach (var f in songs)
         {
             if (f.RawFields.Count != 2) continue;
@@ -154,34 +150,32 @@ public sealed class LibraryAnalyzer
             var titleRaw  = d.TitleFirst ? f.RawFields[0] : f.RawFields[1];
             var a = Text.Key(artistRaw);
             var t = Text.Key(titleRaw);
-            splitNames[a] = splitNames.GetValueOrDefault(a) + 1;
-            soloNames[t]  = soloNames.GetValueOrDefault(t) + 1;
+            asArtist[a] = asArtist.GetValueOrDefault(a) + 1;
+            asTitle[t]  = asTitle.GetValueOrDefault(t) + 1;
         }
 
-        // ---------------------------------------------------------------- 4
         // Is the first field of this file known elsewhere mostly as an artist
         // and the second mostly as a title, or the other way round?
-        var roleVote2 = new Dictionary<ParsedFile, int>();
+        var roleEvidence = new Dictionary<ParsedFile, int>();
         foreach (var f in songs)
         {
-            roleVote2[f] = 0;
+            roleEvidence[f] = 0;
             if (f.RawFields.Count != 2) continue;
             var a = Text.Key(f.RawFields[0]);
             var b = Text.Key(f.RawFields[1]);
             // Log of the smoothed artist-to-title ratio; a name never seen gives log(1) = 0.
-            var la = Math.Log((splitNames.GetValueOrDefault(a) + 1.0) / (soloNames.GetValueOrDefault(a) + 1.0));
-            var lb = Math.Log((splitNames.GetValueOrDefault(b) + 1.0) / (soloNames.GetValueOrDefault(b) + 1.0));
-            var tot = splitNames.GetValueOrDefault(a) + soloNames.GetValueOrDefault(a)
-                    + splitNames.GetValueOrDefault(b) + soloNames.GetValueOrDefault(b);
+            var la = Math.Log((asArtist.GetValueOrDefault(a) + 1.0) / (asTitle.GetValueOrDefault(a) + 1.0));
+            var lb = Math.Log((asArtist.GetValueOrDefault(b) + 1.0) / (asTitle.GetValueOrDefault(b) + 1.0));
+            var tot = asArtist.GetValueOrDefault(a) + asTitle.GetValueOrDefault(a)
+                    + asArtist.GetValueOrDefault(b) + asTitle.GetValueOrDefault(b);
             var diff = la - lb;
             // A gap of 2 in logs means one name leans about e^2, roughly 7.4 times, further toward
             // artist than the other. Example: a seen 6 times as artist, b never, gives log 7 =
             // 1.95, just short.
-            if (tot >= 3 && diff >= 2)      roleVote2[f] = +2;
-            else if (tot >= 3 && diff <= -2) roleVote2[f] = -2;
+            if (tot >= 3 && diff >= 2)      roleEvidence[f] = +2;
+            else if (tot >= 3 && diff <= -2) roleEvidence[f] = -2;
         }
 
-        // ---------------------------------------------------------------- 5
         // Name-form cues of the person naming the file (a typed "Last, First").
         var cue = new Dictionary<ParsedFile, int>();
         foreach (var f in songs)
@@ -197,9 +191,8 @@ public sealed class LibraryAnalyzer
             cue[f] = c;
         }
 
-        // ---------------------------------------------------------------- 6
         foreach (var f in songs)
-            Resolve(f, roleVote2[f], cue[f], groupDecision, prefixDecision, st);
+            Resolve(f, roleEvidence[f], cue[f], groupDecision, prefixDecision, st);
         return st;
     }
 
@@ -225,7 +218,6 @@ public sealed class LibraryAnalyzer
             return;
         }
 
-        // -- Level 1: disc vote.
         bool titleFirst;
         string decidedBy;
         var found = groups.TryGetValue(f.GroupKey, out var grp);
@@ -286,17 +278,17 @@ public sealed class LibraryAnalyzer
         if (parts.Count > 2)
             f.Penalize(15, "more than two fields; a title or artist may contain ' - '");
 
-        var artistRaw0 = titleFirst ? rest : leading;
-        var titleRaw0  = titleFirst ? leading : rest;
+        var artistRaw = titleFirst ? rest : leading;
+        var titleRaw  = titleFirst ? leading : rest;
 
         // Markers are stripped from each name separately, after the order is decided.
-        artistRaw0 = Text.StripMarkers(artistRaw0, f.Markers);
-        titleRaw0  = Text.StripMarkers(titleRaw0, f.Markers);
+        artistRaw = Text.StripMarkers(artistRaw, f.Markers);
+        titleRaw  = Text.StripMarkers(titleRaw, f.Markers);
 
-        f.ArtistRaw = artistRaw0;
-        f.TitleRaw  = titleRaw0;
-        f.Artist    = Text.UninvertArtist(artistRaw0);
-        f.Title     = Text.MoveArticleFront(titleRaw0);
+        f.ArtistRaw = artistRaw;
+        f.TitleRaw  = titleRaw;
+        f.Artist    = Text.UninvertArtist(artistRaw);
+        f.Title     = Text.MoveArticleFront(titleRaw);
         Finish(f);
     }
 
@@ -309,13 +301,13 @@ public sealed class LibraryAnalyzer
 
         // Only files with at least two fields are penalised for an empty artist; single-field
         // files already carry the missing-artist penalty.
-        if (string.IsNullOrWhiteSpace(f.Artist) && fieldsHad2(f))
+        if (string.IsNullOrWhiteSpace(f.Artist) && HasTwoOrMoreFields(f))
             f.Penalize(50, "empty artist");
         if (string.IsNullOrWhiteSpace(f.Title))
             f.Penalize(50, "empty title");
     }
 
-    private static bool fieldsHad2(ParsedFile f) => f.RawFields.Count >= 2;
+    private static bool HasTwoOrMoreFields(ParsedFile f) => f.RawFields.Count >= 2;
 
     // Equal-width number bands of disc numbers ("2000", "2001", ... -> "2000-2499"
     // for a size of 500).
@@ -365,7 +357,7 @@ public sealed class LibraryAnalyzer
             }
             else if (layout.KeepFolders)
             {
-                var fm = System.Text.RegularExpressions.Regex.Match(issue, @"^([A-Za-z]*)(\d{4})$");
+                var fm = Regex.Match(issue, @"^([A-Za-z]*)(\d{4})$");
                 if (fm.Success)
                 {
                     var num = int.Parse(fm.Groups[2].Value);

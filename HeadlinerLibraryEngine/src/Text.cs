@@ -121,7 +121,7 @@ public static class Text
                 '?' => '\0',        // drop it outright
                 _ => c,
             });
-        var r = System.Text.RegularExpressions.Regex.Replace(sb.ToString().Replace("\0", ""), @"\s{2,}", " ").Trim();
+        var r = Regex.Replace(sb.ToString().Replace("\0", ""), @"\s{2,}", " ").Trim();
         // Trailing dots and spaces are trimmed because Windows does not keep them at the end of a
         // folder or file name.
         return r.TrimEnd('.', ' ');
