@@ -58,11 +58,11 @@ public sealed class AppState
     {
         lock (_lock)
         {
-            var audio = _rows.Where(r => r.Parsed.Kind == FileKind.Song).ToList();
+            var songs = _rows.Where(r => r.Parsed.Kind == FileKind.Song).ToList();
             var byCat = _rows.GroupBy(r => r.Action.ToString()).ToDictionary(g => g.Key, g => g.Count());
             // With no plan yet, _po is null and the layout lookups below would fail, so brands
             // stays empty.
-            var brands = _po == null ? new List<object>() : audio.GroupBy(r => r.Brand)
+            var brands = _po == null ? new List<object>() : songs.GroupBy(r => r.Brand)
                 .OrderByDescending(g => g.Count()).Select(g =>
                     (object)new
                     {
@@ -71,7 +71,7 @@ public sealed class AppState
                         sample = g.Where(r => r.Action == PlanAction.Move).Select(r => r.DestRel).FirstOrDefault() ?? "",
                         mode = _po.Layout.Overrides.TryGetValue(g.Key, out var m) ? m.ToString() : "",
                     }).ToList();
-            var unknown = audio.Where(r => r.Parsed.BrandIsGuess).GroupBy(r => r.Brand)
+            var unknown = songs.Where(r => r.Parsed.BrandIsGuess).GroupBy(r => r.Brand)
                 .OrderByDescending(g => g.Count()).ToList();
 
             return new
