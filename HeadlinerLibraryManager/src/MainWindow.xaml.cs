@@ -9,7 +9,7 @@ using Microsoft.Win32;
 
 namespace HeadlinerLibraryManager;
 
-/// <summary>Native WebView2 window hosting the React UI against the in-process
+/// <summary>Native WebView2 window hosting the web page of the in-process
 /// engine. Folder picker is connected here (OS dialog → posted back to the page).</summary>
 public partial class MainWindow : Window {
     public MainWindow() {
