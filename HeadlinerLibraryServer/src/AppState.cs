@@ -76,7 +76,7 @@ public sealed class AppState
 
             return new
             {
-                unknown = unknown.Take(40).Select(g => (object)new { code = g.Key, count = g.Count(), example = g.First().SourceRel }).ToList(),
+                unknown = unknown.Take(40).Select(g => new { code = g.Key, count = g.Count(), example = g.First().SourceRel }).ToList(),
                 unknownAll = unknown.Count,
                 unknownFiles = unknown.Sum(g => g.Count()),
                 brandNames = LoadBrandNames(),
@@ -304,7 +304,7 @@ public sealed class AppState
             {
                 name = altRx.Replace(g.First().DestRel, ""),
                 brand = g.First().Brand,
-                files = g.OrderByDescending(r => r.Size).Select(r => (object)new { r.Id, from = r.SourceRel, size = r.Size, modified = r.Modified, action = r.Action.ToString() }).ToList(),
+                files = g.OrderByDescending(r => r.Size).Select(r => new { r.Id, from = r.SourceRel, size = r.Size, modified = r.Modified, action = r.Action.ToString() }).ToList(),
             })
             .OrderBy(g => g.brand).ThenBy(g => g.name, StringComparer.OrdinalIgnoreCase)
             .ToList();
